@@ -1,5 +1,6 @@
 namespace VsHelp {
     using System;
+    using System.Runtime.CompilerServices;
     using System.Runtime.InteropServices;
 
     /// <summary>
@@ -206,70 +207,95 @@ namespace VsHelp {
         /// equal the one on the matching Help member.
         /// </summary>
         [DispId(1)]
+        [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)]
         public virtual extern void Contents();
         
         [DispId(2)]
+        [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)]
         public virtual extern void Index();
         
         [DispId(3)]
+        [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)]
         public virtual extern void Search();
         
         [DispId(4)]
+        [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)]
         public virtual extern void IndexResults();
         
         [DispId(5)]
+        [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)]
         public virtual extern void SearchResults();
         
         [DispId(6)]
+        [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)]
         public virtual extern void DisplayTopicFromId([In(), MarshalAs(UnmanagedType.BStr)] string bstrFile, [In()] uint Id);
         
         [DispId(7)]
+        [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)]
         public virtual extern void DisplayTopicFromURL([In(), MarshalAs(UnmanagedType.BStr)] string pszURL);
         
         [DispId(8)]
+        [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)]
         public virtual extern void DisplayTopicFromURLEx([In(), MarshalAs(UnmanagedType.BStr)] string pszURL, [In(), MarshalAs(UnmanagedType.Interface)] IVsHelpTopicShowEvents pIVsHelpTopicShowEvents);
         
         [DispId(9)]
+        [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)]
         public virtual extern void DisplayTopicFromKeyword([In(), MarshalAs(UnmanagedType.BStr)] string pszKeyword);
         
         [DispId(10)]
+        [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)]
         public virtual extern void DisplayTopicFromF1Keyword([In(), MarshalAs(UnmanagedType.BStr)] string pszKeyword);
         
         [DispId(11)]
+        [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)]
         public virtual extern void DisplayTopicFrom_OLD_Help([In(), MarshalAs(UnmanagedType.BStr)] string bstrFile, [In()] uint Id);
         
         [DispId(12)]
+        [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)]
         public virtual extern void SyncContents([In(), MarshalAs(UnmanagedType.BStr)] string bstrURL);
         
         [DispId(13)]
+        [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)]
         public virtual extern void CanSyncContents([In(), MarshalAs(UnmanagedType.BStr)] string bstrURL);
         
         [DispId(14)]
         [return: MarshalAs(UnmanagedType.BStr)]
+        [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)]
         public virtual extern string GetNextTopic([In(), MarshalAs(UnmanagedType.BStr)] string bstrURL);
         
         [DispId(15)]
         [return: MarshalAs(UnmanagedType.BStr)]
+        [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)]
         public virtual extern string GetPrevTopic([In(), MarshalAs(UnmanagedType.BStr)] string bstrURL);
         
         [DispId(16)]
+        [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)]
         public virtual extern void FilterUI();
         
         [DispId(17)]
+        [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)]
         public virtual extern void CanShowFilterUI();
         
         [DispId(18)]
+        [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)]
         public virtual extern void Close();
         
         [DispId(19)]
+        [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)]
         public virtual extern void SyncIndex([In(), MarshalAs(UnmanagedType.BStr)] string bstrKeyword, [In()] int fShow);
         
         [DispId(20)]
+        [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)]
         public virtual extern void SetCollection([In(), MarshalAs(UnmanagedType.BStr)] string bstrCollection, [In(), MarshalAs(UnmanagedType.BStr)] string bstrFilter);
         
         [DispId(27)]
         [return: MarshalAs(UnmanagedType.IDispatch)]
+        [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)]
         public virtual extern object GetObject([In(), MarshalAs(UnmanagedType.BStr)] string bstrMoniker, [In(), MarshalAs(UnmanagedType.BStr)] string bstrOptions);
+
+        public virtual extern event IVsHelpEvents_OnFilterChangedEventHandler OnFilterChanged;
+
+        public virtual extern event IVsHelpEvents_OnCollectionChangedEventHandler OnCollectionChanged;
     }
 
     /// <summary>
@@ -348,6 +374,15 @@ namespace VsHelp {
     }
 
     /// <summary>
+    /// The coclass interface: `new DExploreAppObj()` creates the viewer's object through DExploreAppObjClass.
+    /// </summary>
+    [ComImport()]
+    [Guid("4A791148-19E4-11D3-B86B-00C04F79F802")]
+    [CoClass(typeof(DExploreAppObjClass))]
+    public interface DExploreAppObj : Help, IVsHelpEvents_Event {
+    }
+
+    /// <summary>
     /// FDispatchable without FDual means the source raises these events through IDispatch, and the
     /// sink helper receives them that way.
     /// </summary>
@@ -369,6 +404,14 @@ namespace VsHelp {
 
     [ComVisible(false)]
     public delegate void IVsHelpEvents_OnCollectionChangedEventHandler([In(), MarshalAs(UnmanagedType.BStr)] string bstrNewCollection, [In(), MarshalAs(UnmanagedType.BStr)] string bstrNewFilter);
+
+    [ComVisible(false)]
+    [ComEventInterface(typeof(IVsHelpEvents), typeof(IVsHelpEvents_EventProvider))]
+    public interface IVsHelpEvents_Event {
+        event IVsHelpEvents_OnFilterChangedEventHandler OnFilterChanged;
+
+        event IVsHelpEvents_OnCollectionChangedEventHandler OnCollectionChanged;
+    }
 
     [ComImport()]
     [TypeLibType(TypeLibTypeFlags.FDispatchable | TypeLibTypeFlags.FDual)]
