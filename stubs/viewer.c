@@ -1,0 +1,277 @@
+/* A plain stand-in for the help viewer's COM automation server, and for the one runtime call that
+   creates it (CoCreateInstance), built as libole32.so so that Mono on Linux loads it for "ole32.dll".
+   The viewer keeps the topics shown (its contents, in the order first shown), the current topic, the
+   open pane, the index keyword, the collection, the filter and the advised IVsHelpEvents sinks. Every
+   call it receives is journalled as one line on standard output, or appended to the file that
+   HELP_VIEWER_JOURNAL names. Vtables follow Mono's dual layout: IUnknown, IDispatch, then Help. */
+#include <stdarg.h>
+#include <stddef.h>
+#include <stdio.h>
+#include <stdlib.h>
+#include <string.h>
+
+typedef int HRESULT;
+typedef unsigned short WCHAR;
+typedef WCHAR *BSTR;
+typedef struct { unsigned a; unsigned short b, c; unsigned char d[8]; } GUID;
+typedef struct { void **vt; } Unk;
+#define E_NOTIMPL ((HRESULT)0x80004001)
+#define E_NOINTERFACE ((HRESULT)0x80004002)
+#define E_FAIL ((HRESULT)0x80004005)
+#define CONNECT_E_NOCONNECTION ((HRESULT)0x80040200)
+#define REGDB_E_CLASSNOTREG ((HRESULT)0x80040154)
+#define CALL(p, slot, type, ...) (((type)(p)->vt[slot])((p), ##__VA_ARGS__))
+#define V(p, part) ((Viewer *)((char *)(p) - offsetof(Viewer, part)))
+
+static const GUID CLSID_Viewer = {0x4A79114D, 0x19E4, 0x11D3, {0xB8, 0x6B, 0, 0xC0, 0x4F, 0x79, 0xF8, 2}};
+static const GUID IID_Help = {0x4A791148, 0x19E4, 0x11D3, {0xB8, 0x6B, 0, 0xC0, 0x4F, 0x79, 0xF8, 2}};
+static const GUID IID_Events = {0x507E4490, 0x5A8C, 0x11D3, {0xB8, 0x97, 0, 0xC0, 0x4F, 0x79, 0xF8, 2}};
+static const GUID IID_IUnknown = {0, 0, 0, {0xC0, 0, 0, 0, 0, 0, 0, 0x46}};
+static const GUID IID_IDispatch = {0x00020400, 0, 0, {0xC0, 0, 0, 0, 0, 0, 0, 0x46}};
+static const GUID IID_Container = {0xB196B284, 0xBAB4, 0x101A, {0xB6, 0x9C, 0, 0xAA, 0, 0x34, 0x1D, 7}};
+static const GUID IID_Point = {0xB196B286, 0xBAB4, 0x101A, {0xB6, 0x9C, 0, 0xAA, 0, 0x34, 0x1D, 7}};
+
+typedef struct { unsigned cookie; Unk *events; } Sink;
+typedef struct {
+    Unk help, container, point; /* help first: a Viewer * is its Help pointer */
+    int refs, point_refs, ntopics, current, nsinks;
+    unsigned last_cookie;
+    BSTR *topics, keyword, collection, filter;
+    const char *pane;
+    Sink *sinks;
+} Viewer;
+
+static WCHAR empty[1];
+static int is(const GUID *a, const GUID *b) { return !memcmp(a, b, sizeof(GUID)); }
+static unsigned blen(BSTR s) { return s ? ((unsigned *)s)[-1] / 2 : 0; }
+static void bfree(BSTR s) { if (s) free((unsigned *)s - 1); }
+static int beq(BSTR a, BSTR b) { return blen(a) == blen(b) && !memcmp(a ? a : empty, b ? b : empty, 2 * blen(a)); }
+static BSTR bmake(const WCHAR *w, unsigned n) { /* Mono frees a returned BSTR with free(p - 4) */
+    unsigned *p = malloc(4 + 2 * n + 2);
+    *p = 2 * n;
+    memcpy(p + 1, w ? w : empty, 2 * n);
+    ((WCHAR *)(p + 1))[n] = 0;
+    return (BSTR)(p + 1);
+}
+static BSTR bdup(BSTR s) { return bmake(s, blen(s)); }
+
+static char *u8(BSTR s) { /* UTF-8 for the journal, in one of four rotating buffers */
+    static char bufs[4][1024];
+    static int k;
+    char *o = bufs[k++ & 3], *p = o;
+    for (unsigned i = 0; i < blen(s) && p < o + sizeof bufs[0] - 4; i++) {
+        unsigned c = s[i];
+        if (c < 0x80) *p++ = c;
+        else if (c < 0x800) *p++ = 0xC0 | c >> 6, *p++ = 0x80 | (c & 0x3F);
+        else *p++ = 0xE0 | c >> 12, *p++ = 0x80 | (c >> 6 & 0x3F), *p++ = 0x80 | (c & 0x3F);
+    }
+    *p = 0;
+    return o;
+}
+
+static HRESULT journal(HRESULT hr, const char *format, ...) {
+    const char *name = getenv("HELP_VIEWER_JOURNAL");
+    FILE *file = name ? fopen(name, "a") : NULL, *out = file ? file : stdout;
+    va_list args;
+    va_start(args, format);
+    vfprintf(out, format, args);
+    va_end(args);
+    fprintf(out, " -> 0x%08X\n", (unsigned)hr);
+    if (file) fclose(file); else fflush(out);
+    return hr;
+}
+
+static int find(Viewer *v, BSTR url) {
+    for (int i = 0; i < v->ntopics; i++) if (beq(v->topics[i], url)) return i;
+    return -1;
+}
+
+static HRESULT display(Viewer *v, const char *call, BSTR url) {
+    v->current = find(v, url);
+    if (v->current < 0) {
+        v->topics = realloc(v->topics, (v->ntopics + 1) * sizeof(BSTR));
+        v->topics[v->current = v->ntopics++] = bdup(url);
+    }
+    return journal(0, "%s: shows %s", call, u8(url));
+}
+
+static int drop(Viewer *v) {
+    int n = --v->refs;
+    if (!n) {
+        for (int i = 0; i < v->nsinks; i++) CALL(v->sinks[i].events, 2, unsigned (*)(Unk *));
+        while (v->ntopics) bfree(v->topics[--v->ntopics]);
+        bfree(v->keyword), bfree(v->collection), bfree(v->filter);
+        free(v->topics), free(v->sinks), free(v);
+    }
+    return n;
+}
+
+static HRESULT AddRef(Viewer *v) { return journal(++v->refs, "AddRef()"); }
+static HRESULT Release(Viewer *v) { return journal(drop(v), "Release()"); }
+static HRESULT PointAddRef(Unk *p) { V(p, point)->refs++; return journal(++V(p, point)->point_refs, "point.AddRef()"); }
+static HRESULT PointRelease(Unk *p) { int n = --V(p, point)->point_refs; drop(V(p, point)); return journal(n, "point.Release()"); }
+static HRESULT NotImplemented(void) { return journal(E_NOTIMPL, "(an IDispatch or Enum member)"); }
+
+static HRESULT QueryInterface(Viewer *v, const GUID *iid, void **out) {
+    Unk *p = is(iid, &IID_IUnknown) || is(iid, &IID_IDispatch) || is(iid, &IID_Help) ? &v->help
+             : is(iid, &IID_Container) ? &v->container : is(iid, &IID_Point) ? &v->point : NULL;
+    if ((*out = p)) CALL(p, 1, HRESULT (*)(Unk *));
+    return journal(p ? 0 : E_NOINTERFACE, "QueryInterface(%08X)", iid->a);
+}
+static HRESULT PointQueryInterface(Unk *p, const GUID *iid, void **out) { /* the point is an object of its own */
+    int known = is(iid, &IID_IUnknown) || is(iid, &IID_Point);
+    if ((*out = known ? p : NULL)) PointAddRef(p);
+    return journal(known ? 0 : E_NOINTERFACE, "point.QueryInterface(%08X)", iid->a);
+}
+
+static HRESULT pane(Viewer *v, const char *name) { v->pane = name; return journal(0, "%s()", name); }
+static HRESULT Contents(Viewer *v) { return pane(v, "Contents"); }
+static HRESULT Index(Viewer *v) { return pane(v, "Index"); }
+static HRESULT Search(Viewer *v) { return pane(v, "Search"); }
+static HRESULT IndexResults(Viewer *v) { return pane(v, "IndexResults"); }
+static HRESULT SearchResults(Viewer *v) { return pane(v, "SearchResults"); }
+static HRESULT FilterUI(Viewer *v) { return pane(v, "FilterUI"); }
+static HRESULT CanShowFilterUI(Viewer *v) { return journal(0, "CanShowFilterUI()"); }
+
+static HRESULT by_id(Viewer *v, const char *name, BSTR file, unsigned id) { /* shows file#id */
+    char call[1100], number[16];
+    unsigned n = blen(file), m = snprintf(number, sizeof number, "#%u", id);
+    WCHAR url[n + m];
+    memcpy(url, file ? file : empty, 2 * n);
+    for (unsigned i = 0; i < m; i++) url[n + i] = number[i];
+    BSTR topic = bmake(url, n + m);
+    snprintf(call, sizeof call, "%s(%s, %u)", name, u8(file), id);
+    HRESULT hr = display(v, call, topic);
+    bfree(topic);
+    return hr;
+}
+static HRESULT DisplayTopicFromId(Viewer *v, BSTR file, unsigned id) { return by_id(v, "DisplayTopicFromId", file, id); }
+static HRESULT DisplayTopicFrom_OLD_Help(Viewer *v, BSTR file, unsigned id) { return by_id(v, "DisplayTopicFrom_OLD_Help", file, id); }
+
+static HRESULT DisplayTopicFromURL(Viewer *v, BSTR url) {
+    char call[1100];
+    snprintf(call, sizeof call, "DisplayTopicFromURL(%s)", u8(url));
+    return display(v, call, url);
+}
+
+static HRESULT DisplayTopicFromURLEx(Viewer *v, BSTR url, Unk *events) {
+    char call[1100];
+    snprintf(call, sizeof call, "DisplayTopicFromURLEx(%s, %s)", u8(url), events ? "events" : "null");
+    if (events) CALL(events, 7, HRESULT (*)(Unk *, BSTR, void *), url, NULL);
+    HRESULT hr = display(v, call, url);
+    if (events) CALL(events, 8, HRESULT (*)(Unk *, BSTR, void *), url, NULL);
+    return hr;
+}
+
+static HRESULT by_keyword(Viewer *v, const char *name, BSTR keyword) { /* the first topic whose URL holds it */
+    char call[1100];
+    unsigned m = blen(keyword);
+    snprintf(call, sizeof call, "%s(%s)", name, u8(keyword));
+    for (int i = 0; i < v->ntopics; i++)
+        for (unsigned j = 0; m && j + m <= blen(v->topics[i]); j++)
+            if (!memcmp(v->topics[i] + j, keyword, 2 * m)) return display(v, call, v->topics[i]);
+    return journal(E_FAIL, "%s", call);
+}
+static HRESULT DisplayTopicFromKeyword(Viewer *v, BSTR keyword) { return by_keyword(v, "DisplayTopicFromKeyword", keyword); }
+static HRESULT DisplayTopicFromF1Keyword(Viewer *v, BSTR keyword) { return by_keyword(v, "DisplayTopicFromF1Keyword", keyword); }
+
+static HRESULT SyncContents(Viewer *v, BSTR url) { return journal(find(v, url) < 0 ? E_FAIL : 0, "SyncContents(%s)", u8(url)); }
+static HRESULT CanSyncContents(Viewer *v, BSTR url) { return journal(find(v, url) < 0 ? E_FAIL : 0, "CanSyncContents(%s)", u8(url)); }
+
+static HRESULT step(Viewer *v, const char *name, BSTR url, int by, BSTR *out) {
+    int i = find(v, url);
+    if (i < 0 || i + by < 0 || i + by >= v->ntopics) return journal(E_FAIL, "%s(%s)", name, u8(url));
+    *out = bdup(v->topics[i + by]);
+    return journal(0, "%s(%s) = %s", name, u8(url), u8(*out));
+}
+static HRESULT GetNextTopic(Viewer *v, BSTR url, BSTR *out) { return step(v, "GetNextTopic", url, 1, out); }
+static HRESULT GetPrevTopic(Viewer *v, BSTR url, BSTR *out) { return step(v, "GetPrevTopic", url, -1, out); }
+
+static HRESULT Close(Viewer *v) {
+    while (v->ntopics) bfree(v->topics[--v->ntopics]);
+    v->pane = NULL, v->current = -1;
+    return journal(0, "Close()");
+}
+
+static HRESULT SyncIndex(Viewer *v, BSTR keyword, int show) {
+    bfree(v->keyword);
+    v->keyword = bdup(keyword);
+    if (show) v->pane = "Index";
+    return journal(0, "SyncIndex(%s, %d)", u8(keyword), show);
+}
+
+static HRESULT SetCollection(Viewer *v, BSTR collection, BSTR filter) {
+    int new_collection = !beq(collection, v->collection), new_filter = !beq(filter, v->filter);
+    bfree(v->collection), bfree(v->filter);
+    v->collection = bdup(collection), v->filter = bdup(filter);
+    for (int i = 0; i < v->nsinks; i++)
+        if (new_collection) CALL(v->sinks[i].events, 8, HRESULT (*)(Unk *, BSTR, BSTR), v->collection, v->filter);
+        else if (new_filter) CALL(v->sinks[i].events, 7, HRESULT (*)(Unk *, BSTR), v->filter);
+    return journal(0, "SetCollection(%s, %s): sends %s to %d sinks", u8(collection), u8(filter),
+                   new_collection ? "OnCollectionChanged" : new_filter ? "OnFilterChanged" : "nothing", v->nsinks);
+}
+
+static HRESULT GetObject(Viewer *v, BSTR moniker, BSTR options, Unk **out) {
+    if (!v->collection || !beq(moniker, v->collection)) return journal(E_FAIL, "GetObject(%s, %s)", u8(moniker), u8(options));
+    AddRef(v);
+    *out = &v->help;
+    return journal(0, "GetObject(%s, %s) = the viewer", u8(moniker), u8(options));
+}
+
+static HRESULT ContainerQueryInterface(Unk *p, const GUID *iid, void **out) { return QueryInterface(V(p, container), iid, out); }
+static HRESULT ContainerAddRef(Unk *p) { return AddRef(V(p, container)); }
+static HRESULT ContainerRelease(Unk *p) { return Release(V(p, container)); }
+
+static HRESULT FindConnectionPoint(Unk *p, const GUID *iid, Unk **out) {
+    int known = is(iid, &IID_Events);
+    if ((*out = known ? &V(p, container)->point : NULL)) PointAddRef(*out);
+    return journal(known ? 0 : CONNECT_E_NOCONNECTION, "FindConnectionPoint(%08X)", iid->a);
+}
+
+static HRESULT GetConnectionInterface(Unk *p, GUID *out) { *out = IID_Events; return journal(0, "GetConnectionInterface()"); }
+static HRESULT GetConnectionPointContainer(Unk *p, Unk **out) {
+    V(p, point)->refs++;
+    *out = &V(p, point)->container;
+    return journal(0, "GetConnectionPointContainer()");
+}
+
+static HRESULT Advise(Unk *p, Unk *sink, unsigned *cookie) {
+    Viewer *v = V(p, point);
+    Unk *events;
+    HRESULT hr = CALL(sink, 0, HRESULT (*)(Unk *, const GUID *, Unk **), &IID_Events, &events); /* keeps the sink */
+    if (hr) return journal(hr, "Advise()");
+    v->sinks = realloc(v->sinks, (v->nsinks + 1) * sizeof(Sink));
+    v->sinks[v->nsinks++] = (Sink){*cookie = ++v->last_cookie, events};
+    return journal(0, "Advise() = cookie %u", *cookie);
+}
+
+static HRESULT Unadvise(Unk *p, unsigned cookie) {
+    Viewer *v = V(p, point);
+    for (int i = 0; i < v->nsinks; i++)
+        if (v->sinks[i].cookie == cookie) {
+            CALL(v->sinks[i].events, 2, unsigned (*)(Unk *));
+            memmove(v->sinks + i, v->sinks + i + 1, (--v->nsinks - i) * sizeof(Sink));
+            return journal(0, "Unadvise(%u)", cookie);
+        }
+    return journal(CONNECT_E_NOCONNECTION, "Unadvise(%u)", cookie);
+}
+
+static void *help_vt[] = {QueryInterface, AddRef, Release, NotImplemented, NotImplemented, NotImplemented,
+    NotImplemented, Contents, Index, Search, IndexResults, SearchResults, DisplayTopicFromId, DisplayTopicFromURL,
+    DisplayTopicFromURLEx, DisplayTopicFromKeyword, DisplayTopicFromF1Keyword, DisplayTopicFrom_OLD_Help,
+    SyncContents, CanSyncContents, GetNextTopic, GetPrevTopic, FilterUI, CanShowFilterUI, Close, SyncIndex,
+    SetCollection, GetObject};
+static void *container_vt[] = {ContainerQueryInterface, ContainerAddRef, ContainerRelease, NotImplemented,
+    FindConnectionPoint};
+static void *point_vt[] = {PointQueryInterface, PointAddRef, PointRelease, GetConnectionInterface,
+    GetConnectionPointContainer, Advise, Unadvise, NotImplemented};
+
+HRESULT CoCreateInstance(const GUID *clsid, void *outer, unsigned context, const GUID *iid, void **out) {
+    *out = NULL;
+    if (!is(clsid, &CLSID_Viewer)) return journal(REGDB_E_CLASSNOTREG, "CoCreateInstance(%08X)", clsid->a);
+    Viewer *v = calloc(1, sizeof(Viewer));
+    v->help.vt = help_vt, v->container.vt = container_vt, v->point.vt = point_vt, v->current = -1;
+    HRESULT hr = QueryInterface(v, iid, out);
+    if (hr) free(v);
+    return journal(hr, "CoCreateInstance(%08X)", clsid->a);
+}
