@@ -1,9 +1,8 @@
-/* A plain stand-in for the help viewer's COM automation server, and for the one runtime call that
-   creates it (CoCreateInstance), built as libole32.so so that Mono on Linux loads it for "ole32.dll".
-   The viewer keeps the topics shown (its contents, in the order first shown), the current topic, the
-   open pane, the index keyword, the collection, the filter and the advised IVsHelpEvents sinks. Every
-   call it receives is journalled as one line on standard output, or appended to the file that
-   HELP_VIEWER_JOURNAL names. Vtables follow Mono's dual layout: IUnknown, IDispatch, then Help. */
+/* A plain stand-in for the help viewer's COM automation server and for the one runtime call that
+   creates it, CoCreateInstance: built as libole32.so, which Mono on Linux loads for "ole32.dll".
+   It keeps the topics shown (its contents, in the order first shown), the current topic, the open
+   pane, the index keyword, the collection, the filter and the advised IVsHelpEvents sinks, and
+   journals each call it receives on standard output, or in the file HELP_VIEWER_JOURNAL names. */
 #include <stdarg.h>
 #include <stddef.h>
 #include <stdio.h>
@@ -11,25 +10,18 @@
 #include <string.h>
 
 typedef int HRESULT;
-typedef unsigned short WCHAR;
-typedef WCHAR *BSTR;
+typedef unsigned short *BSTR;
 typedef struct { unsigned a; unsigned short b, c; unsigned char d[8]; } GUID;
 typedef struct { void **vt; } Unk;
-#define E_NOTIMPL ((HRESULT)0x80004001)
-#define E_NOINTERFACE ((HRESULT)0x80004002)
 #define E_FAIL ((HRESULT)0x80004005)
-#define CONNECT_E_NOCONNECTION ((HRESULT)0x80040200)
-#define REGDB_E_CLASSNOTREG ((HRESULT)0x80040154)
 #define CALL(p, slot, type, ...) (((type)(p)->vt[slot])((p), ##__VA_ARGS__))
 #define V(p, part) ((Viewer *)((char *)(p) - offsetof(Viewer, part)))
-
-static const GUID CLSID_Viewer = {0x4A79114D, 0x19E4, 0x11D3, {0xB8, 0x6B, 0, 0xC0, 0x4F, 0x79, 0xF8, 2}};
-static const GUID IID_Help = {0x4A791148, 0x19E4, 0x11D3, {0xB8, 0x6B, 0, 0xC0, 0x4F, 0x79, 0xF8, 2}};
-static const GUID IID_Events = {0x507E4490, 0x5A8C, 0x11D3, {0xB8, 0x97, 0, 0xC0, 0x4F, 0x79, 0xF8, 2}};
-static const GUID IID_IUnknown = {0, 0, 0, {0xC0, 0, 0, 0, 0, 0, 0, 0x46}};
-static const GUID IID_IDispatch = {0x00020400, 0, 0, {0xC0, 0, 0, 0, 0, 0, 0, 0x46}};
-static const GUID IID_Container = {0xB196B284, 0xBAB4, 0x101A, {0xB6, 0x9C, 0, 0xAA, 0, 0x34, 0x1D, 7}};
-static const GUID IID_Point = {0xB196B286, 0xBAB4, 0x101A, {0xB6, 0x9C, 0, 0xAA, 0, 0x34, 0x1D, 7}};
+#define VIEWER(a) {a, 0x19E4, 0x11D3, {0xB8, 0x6B, 0, 0xC0, 0x4F, 0x79, 0xF8, 2}}
+static const GUID CLSID_Viewer = VIEWER(0x4A79114D), IID_Help = VIEWER(0x4A791148),
+    IID_Events = {0x507E4490, 0x5A8C, 0x11D3, {0xB8, 0x97, 0, 0xC0, 0x4F, 0x79, 0xF8, 2}},
+    IID_IUnknown = {0, 0, 0, {0xC0, 0, 0, 0, 0, 0, 0, 0x46}}, IID_IDispatch = {0x20400, 0, 0, {0xC0, 0, 0, 0, 0, 0, 0, 0x46}},
+    IID_Container = {0xB196B284, 0xBAB4, 0x101A, {0xB6, 0x9C, 0, 0xAA, 0, 0x34, 0x1D, 7}},
+    IID_Point = {0xB196B286, 0xBAB4, 0x101A, {0xB6, 0x9C, 0, 0xAA, 0, 0x34, 0x1D, 7}};
 
 typedef struct { unsigned cookie; Unk *events; } Sink;
 typedef struct {
@@ -41,31 +33,25 @@ typedef struct {
     Sink *sinks;
 } Viewer;
 
-static WCHAR empty[1];
+static unsigned short empty[1];
 static int is(const GUID *a, const GUID *b) { return !memcmp(a, b, sizeof(GUID)); }
 static unsigned blen(BSTR s) { return s ? ((unsigned *)s)[-1] / 2 : 0; }
 static void bfree(BSTR s) { if (s) free((unsigned *)s - 1); }
 static int beq(BSTR a, BSTR b) { return blen(a) == blen(b) && !memcmp(a ? a : empty, b ? b : empty, 2 * blen(a)); }
-static BSTR bmake(const WCHAR *w, unsigned n) { /* Mono frees a returned BSTR with free(p - 4) */
-    unsigned *p = malloc(4 + 2 * n + 2);
-    *p = 2 * n;
-    memcpy(p + 1, w ? w : empty, 2 * n);
-    ((WCHAR *)(p + 1))[n] = 0;
+static BSTR bmake(const unsigned short *text, unsigned n) { /* Mono frees a returned BSTR with free(p - 4) */
+    unsigned *p = calloc(1, 4 + 2 * n + 2);
+    memcpy(p + 1, text ? text : empty, *p = 2 * n);
     return (BSTR)(p + 1);
 }
 static BSTR bdup(BSTR s) { return bmake(s, blen(s)); }
 
-static char *u8(BSTR s) { /* UTF-8 for the journal, in one of four rotating buffers */
+static char *u8(BSTR s) { /* the text for the journal, in one of four rotating buffers; past ASCII, '?' */
     static char bufs[4][1024];
     static int k;
-    char *o = bufs[k++ & 3], *p = o;
-    for (unsigned i = 0; i < blen(s) && p < o + sizeof bufs[0] - 4; i++) {
-        unsigned c = s[i];
-        if (c < 0x80) *p++ = c;
-        else if (c < 0x800) *p++ = 0xC0 | c >> 6, *p++ = 0x80 | (c & 0x3F);
-        else *p++ = 0xE0 | c >> 12, *p++ = 0x80 | (c >> 6 & 0x3F), *p++ = 0x80 | (c & 0x3F);
-    }
-    *p = 0;
+    char *o = bufs[k++ & 3];
+    unsigned i = 0;
+    for (; i < blen(s) && i < 1023; i++) o[i] = s[i] < 0x80 ? s[i] : '?';
+    o[i] = 0;
     return o;
 }
 
@@ -86,91 +72,75 @@ static int find(Viewer *v, BSTR url) {
     return -1;
 }
 
-static HRESULT display(Viewer *v, const char *call, BSTR url) {
-    v->current = find(v, url);
-    if (v->current < 0) {
+static BSTR show(Viewer *v, BSTR url) { /* url becomes the current topic, and joins the contents if new */
+    if ((v->current = find(v, url)) < 0) {
         v->topics = realloc(v->topics, (v->ntopics + 1) * sizeof(BSTR));
         v->topics[v->current = v->ntopics++] = bdup(url);
     }
-    return journal(0, "%s: shows %s", call, u8(url));
+    return url;
+}
+
+static void close_viewer(Viewer *v) {
+    while (v->ntopics) bfree(v->topics[--v->ntopics]);
+    v->pane = NULL, v->current = -1;
 }
 
 static int drop(Viewer *v) {
-    int n = --v->refs;
-    if (!n) {
-        for (int i = 0; i < v->nsinks; i++) CALL(v->sinks[i].events, 2, unsigned (*)(Unk *));
-        while (v->ntopics) bfree(v->topics[--v->ntopics]);
-        bfree(v->keyword), bfree(v->collection), bfree(v->filter);
-        free(v->topics), free(v->sinks), free(v);
-    }
-    return n;
+    if (--v->refs) return v->refs;
+    for (int i = 0; i < v->nsinks; i++) CALL(v->sinks[i].events, 2, unsigned (*)(Unk *));
+    close_viewer(v);
+    bfree(v->keyword), bfree(v->collection), bfree(v->filter);
+    free(v->topics), free(v->sinks), free(v);
+    return 0;
 }
 
 static HRESULT AddRef(Viewer *v) { return journal(++v->refs, "AddRef()"); }
 static HRESULT Release(Viewer *v) { return journal(drop(v), "Release()"); }
 static HRESULT PointAddRef(Unk *p) { V(p, point)->refs++; return journal(++V(p, point)->point_refs, "point.AddRef()"); }
 static HRESULT PointRelease(Unk *p) { int n = --V(p, point)->point_refs; drop(V(p, point)); return journal(n, "point.Release()"); }
-static HRESULT NotImplemented(void) { return journal(E_NOTIMPL, "(an IDispatch or Enum member)"); }
+static HRESULT NotImplemented(void) { return journal(0x80004001, "(an IDispatch or Enum member)"); }
 
-static HRESULT QueryInterface(Viewer *v, const GUID *iid, void **out) {
-    Unk *p = is(iid, &IID_IUnknown) || is(iid, &IID_IDispatch) || is(iid, &IID_Help) ? &v->help
-             : is(iid, &IID_Container) ? &v->container : is(iid, &IID_Point) ? &v->point : NULL;
-    if ((*out = p)) CALL(p, 1, HRESULT (*)(Unk *));
-    return journal(p ? 0 : E_NOINTERFACE, "QueryInterface(%08X)", iid->a);
+static HRESULT QueryInterface(Viewer *v, const GUID *iid, Unk **out) {
+    *out = is(iid, &IID_IUnknown) || is(iid, &IID_IDispatch) || is(iid, &IID_Help) ? &v->help
+           : is(iid, &IID_Container) ? &v->container : is(iid, &IID_Point) ? &v->point : NULL;
+    if (*out) CALL(*out, 1, HRESULT (*)(Unk *));
+    return journal(*out ? 0 : 0x80004002, "QueryInterface(%08X)", iid->a);
 }
-static HRESULT PointQueryInterface(Unk *p, const GUID *iid, void **out) { /* the point is an object of its own */
-    int known = is(iid, &IID_IUnknown) || is(iid, &IID_Point);
-    if ((*out = known ? p : NULL)) PointAddRef(p);
-    return journal(known ? 0 : E_NOINTERFACE, "point.QueryInterface(%08X)", iid->a);
+static HRESULT PointQueryInterface(Unk *p, const GUID *iid, Unk **out) { /* the point has its own identity */
+    if ((*out = is(iid, &IID_IUnknown) || is(iid, &IID_Point) ? p : NULL)) PointAddRef(p);
+    return journal(*out ? 0 : 0x80004002, "point.QueryInterface(%08X)", iid->a);
 }
 
-static HRESULT pane(Viewer *v, const char *name) { v->pane = name; return journal(0, "%s()", name); }
-static HRESULT Contents(Viewer *v) { return pane(v, "Contents"); }
-static HRESULT Index(Viewer *v) { return pane(v, "Index"); }
-static HRESULT Search(Viewer *v) { return pane(v, "Search"); }
-static HRESULT IndexResults(Viewer *v) { return pane(v, "IndexResults"); }
-static HRESULT SearchResults(Viewer *v) { return pane(v, "SearchResults"); }
-static HRESULT FilterUI(Viewer *v) { return pane(v, "FilterUI"); }
+#define PANE(name) static HRESULT name(Viewer *v) { v->pane = #name; return journal(0, #name "()"); }
+PANE(Contents) PANE(Index) PANE(Search) PANE(IndexResults) PANE(SearchResults) PANE(FilterUI)
 static HRESULT CanShowFilterUI(Viewer *v) { return journal(0, "CanShowFilterUI()"); }
 
 static HRESULT by_id(Viewer *v, const char *name, BSTR file, unsigned id) { /* shows file#id */
-    char call[1100], number[16];
+    char number[16];
     unsigned n = blen(file), m = snprintf(number, sizeof number, "#%u", id);
-    WCHAR url[n + m];
-    memcpy(url, file ? file : empty, 2 * n);
-    for (unsigned i = 0; i < m; i++) url[n + i] = number[i];
-    BSTR topic = bmake(url, n + m);
-    snprintf(call, sizeof call, "%s(%s, %u)", name, u8(file), id);
-    HRESULT hr = display(v, call, topic);
+    BSTR topic = bmake(file, n + m);
+    for (unsigned i = 0; i < m; i++) topic[n + i] = number[i];
+    journal(0, "%s(%s, %u): shows %s", name, u8(file), id, u8(show(v, topic)));
     bfree(topic);
-    return hr;
+    return 0;
 }
 static HRESULT DisplayTopicFromId(Viewer *v, BSTR file, unsigned id) { return by_id(v, "DisplayTopicFromId", file, id); }
 static HRESULT DisplayTopicFrom_OLD_Help(Viewer *v, BSTR file, unsigned id) { return by_id(v, "DisplayTopicFrom_OLD_Help", file, id); }
-
-static HRESULT DisplayTopicFromURL(Viewer *v, BSTR url) {
-    char call[1100];
-    snprintf(call, sizeof call, "DisplayTopicFromURL(%s)", u8(url));
-    return display(v, call, url);
-}
+static HRESULT DisplayTopicFromURL(Viewer *v, BSTR url) { return journal(0, "DisplayTopicFromURL(%s): shows %s", u8(url), u8(show(v, url))); }
 
 static HRESULT DisplayTopicFromURLEx(Viewer *v, BSTR url, Unk *events) {
-    char call[1100];
-    snprintf(call, sizeof call, "DisplayTopicFromURLEx(%s, %s)", u8(url), events ? "events" : "null");
     if (events) CALL(events, 7, HRESULT (*)(Unk *, BSTR, void *), url, NULL);
-    HRESULT hr = display(v, call, url);
+    journal(0, "DisplayTopicFromURLEx(%s, %s): shows %s", u8(url), events ? "events" : "null", u8(show(v, url)));
     if (events) CALL(events, 8, HRESULT (*)(Unk *, BSTR, void *), url, NULL);
-    return hr;
+    return 0;
 }
 
 static HRESULT by_keyword(Viewer *v, const char *name, BSTR keyword) { /* the first topic whose URL holds it */
-    char call[1100];
     unsigned m = blen(keyword);
-    snprintf(call, sizeof call, "%s(%s)", name, u8(keyword));
     for (int i = 0; i < v->ntopics; i++)
         for (unsigned j = 0; m && j + m <= blen(v->topics[i]); j++)
-            if (!memcmp(v->topics[i] + j, keyword, 2 * m)) return display(v, call, v->topics[i]);
-    return journal(E_FAIL, "%s", call);
+            if (!memcmp(v->topics[i] + j, keyword, 2 * m)) return journal(0, "%s(%s): shows %s", name, u8(keyword), u8(show(v, v->topics[i])));
+    return journal(E_FAIL, "%s(%s)", name, u8(keyword));
 }
 static HRESULT DisplayTopicFromKeyword(Viewer *v, BSTR keyword) { return by_keyword(v, "DisplayTopicFromKeyword", keyword); }
 static HRESULT DisplayTopicFromF1Keyword(Viewer *v, BSTR keyword) { return by_keyword(v, "DisplayTopicFromF1Keyword", keyword); }
@@ -181,17 +151,12 @@ static HRESULT CanSyncContents(Viewer *v, BSTR url) { return journal(find(v, url
 static HRESULT step(Viewer *v, const char *name, BSTR url, int by, BSTR *out) {
     int i = find(v, url);
     if (i < 0 || i + by < 0 || i + by >= v->ntopics) return journal(E_FAIL, "%s(%s)", name, u8(url));
-    *out = bdup(v->topics[i + by]);
-    return journal(0, "%s(%s) = %s", name, u8(url), u8(*out));
+    return journal(0, "%s(%s) = %s", name, u8(url), u8(*out = bdup(v->topics[i + by])));
 }
 static HRESULT GetNextTopic(Viewer *v, BSTR url, BSTR *out) { return step(v, "GetNextTopic", url, 1, out); }
 static HRESULT GetPrevTopic(Viewer *v, BSTR url, BSTR *out) { return step(v, "GetPrevTopic", url, -1, out); }
 
-static HRESULT Close(Viewer *v) {
-    while (v->ntopics) bfree(v->topics[--v->ntopics]);
-    v->pane = NULL, v->current = -1;
-    return journal(0, "Close()");
-}
+static HRESULT Close(Viewer *v) { close_viewer(v); return journal(0, "Close()"); }
 
 static HRESULT SyncIndex(Viewer *v, BSTR keyword, int show) {
     bfree(v->keyword);
@@ -212,20 +177,17 @@ static HRESULT SetCollection(Viewer *v, BSTR collection, BSTR filter) {
 }
 
 static HRESULT GetObject(Viewer *v, BSTR moniker, BSTR options, Unk **out) {
-    if (!v->collection || !beq(moniker, v->collection)) return journal(E_FAIL, "GetObject(%s, %s)", u8(moniker), u8(options));
-    AddRef(v);
-    *out = &v->help;
-    return journal(0, "GetObject(%s, %s) = the viewer", u8(moniker), u8(options));
+    int found = v->collection && beq(moniker, v->collection);
+    if (found) AddRef(v), *out = &v->help;
+    return journal(found ? 0 : E_FAIL, "GetObject(%s, %s)%s", u8(moniker), u8(options), found ? " = the viewer" : "");
 }
 
-static HRESULT ContainerQueryInterface(Unk *p, const GUID *iid, void **out) { return QueryInterface(V(p, container), iid, out); }
+static HRESULT ContainerQueryInterface(Unk *p, const GUID *iid, Unk **out) { return QueryInterface(V(p, container), iid, out); }
 static HRESULT ContainerAddRef(Unk *p) { return AddRef(V(p, container)); }
 static HRESULT ContainerRelease(Unk *p) { return Release(V(p, container)); }
-
 static HRESULT FindConnectionPoint(Unk *p, const GUID *iid, Unk **out) {
-    int known = is(iid, &IID_Events);
-    if ((*out = known ? &V(p, container)->point : NULL)) PointAddRef(*out);
-    return journal(known ? 0 : CONNECT_E_NOCONNECTION, "FindConnectionPoint(%08X)", iid->a);
+    if ((*out = is(iid, &IID_Events) ? &V(p, container)->point : NULL)) PointAddRef(*out);
+    return journal(*out ? 0 : 0x80040200, "FindConnectionPoint(%08X)", iid->a); /* CONNECT_E_NOCONNECTION */
 }
 
 static HRESULT GetConnectionInterface(Unk *p, GUID *out) { *out = IID_Events; return journal(0, "GetConnectionInterface()"); }
@@ -253,7 +215,7 @@ static HRESULT Unadvise(Unk *p, unsigned cookie) {
             memmove(v->sinks + i, v->sinks + i + 1, (--v->nsinks - i) * sizeof(Sink));
             return journal(0, "Unadvise(%u)", cookie);
         }
-    return journal(CONNECT_E_NOCONNECTION, "Unadvise(%u)", cookie);
+    return journal(0x80040200, "Unadvise(%u)", cookie);
 }
 
 static void *help_vt[] = {QueryInterface, AddRef, Release, NotImplemented, NotImplemented, NotImplemented,
@@ -261,17 +223,17 @@ static void *help_vt[] = {QueryInterface, AddRef, Release, NotImplemented, NotIm
     DisplayTopicFromURLEx, DisplayTopicFromKeyword, DisplayTopicFromF1Keyword, DisplayTopicFrom_OLD_Help,
     SyncContents, CanSyncContents, GetNextTopic, GetPrevTopic, FilterUI, CanShowFilterUI, Close, SyncIndex,
     SetCollection, GetObject};
-static void *container_vt[] = {ContainerQueryInterface, ContainerAddRef, ContainerRelease, NotImplemented,
-    FindConnectionPoint};
+static void *container_vt[] = {ContainerQueryInterface, ContainerAddRef, ContainerRelease, NotImplemented, FindConnectionPoint};
 static void *point_vt[] = {PointQueryInterface, PointAddRef, PointRelease, GetConnectionInterface,
     GetConnectionPointContainer, Advise, Unadvise, NotImplemented};
 
-HRESULT CoCreateInstance(const GUID *clsid, void *outer, unsigned context, const GUID *iid, void **out) {
+HRESULT CoCreateInstance(const GUID *clsid, void *outer, unsigned context, const GUID *iid, Unk **out) {
+    Viewer *v = is(clsid, &CLSID_Viewer) ? calloc(1, sizeof(Viewer)) : NULL;
+    HRESULT hr = 0x80040154; /* REGDB_E_CLASSNOTREG */
     *out = NULL;
-    if (!is(clsid, &CLSID_Viewer)) return journal(REGDB_E_CLASSNOTREG, "CoCreateInstance(%08X)", clsid->a);
-    Viewer *v = calloc(1, sizeof(Viewer));
-    v->help.vt = help_vt, v->container.vt = container_vt, v->point.vt = point_vt, v->current = -1;
-    HRESULT hr = QueryInterface(v, iid, out);
-    if (hr) free(v);
+    if (v) {
+        v->help.vt = help_vt, v->container.vt = container_vt, v->point.vt = point_vt, v->current = -1;
+        if ((hr = QueryInterface(v, iid, out))) free(v);
+    }
     return journal(hr, "CoCreateInstance(%08X)", clsid->a);
 }
