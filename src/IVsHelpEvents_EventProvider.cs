@@ -18,6 +18,7 @@ namespace VsHelp {
         /// Unadvises every sink still listed and releases the connection point, as the last
         /// removal does. With no connection made it does nothing.
         /// </summary>
+#pragma warning disable CS0465 // Dispose calls this method by name; it is no destructor.
         public void Finalize() {
             lock (this) {
                 if ((this.m_ConnectionPoint != null)) {
