@@ -21,9 +21,9 @@ namespace VsHelp.Tests {
             viewer = new DExploreAppObj();
         }
 
-        public void OnBeforeTopicShow(string url, object browser) { heard.Add("before " + url + (browser == null)); }
+        void IVsHelpTopicShowEvents.OnBeforeTopicShow(string url, object browser) { heard.Add("before " + url + (browser == null)); }
 
-        public void OnTopicShowComplete(string url, object browser) { heard.Add("after " + url + (browser == null)); }
+        void IVsHelpTopicShowEvents.OnTopicShowComplete(string url, object browser) { heard.Add("after " + url + (browser == null)); }
 
         string[] Journal(string pattern) => File.ReadAllLines(journal).Where(line => Regex.IsMatch(line, pattern)).ToArray();
 
