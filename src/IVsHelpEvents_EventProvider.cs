@@ -2,8 +2,8 @@ namespace VsHelp {
     using System.Runtime.InteropServices;
 
     internal sealed partial class IVsHelpEvents_EventProvider {
-        // C# reserves the accessor names add_X and remove_X for the methods above, so the events
-        // are implemented explicitly and hand on to them.
+        // C# reserves the accessor names add_X and remove_X for the methods of that name in
+        // VsHelp.cs, so the events are implemented explicitly and hand on to them.
         event IVsHelpEvents_OnFilterChangedEventHandler IVsHelpEvents_Event.OnFilterChanged {
             add { add_OnFilterChanged(value); }
             remove { remove_OnFilterChanged(value); }
@@ -14,11 +14,11 @@ namespace VsHelp {
             remove { remove_OnCollectionChanged(value); }
         }
 
+#pragma warning disable CS0465 // Dispose calls this method by name; it is no destructor.
         /// <summary>
         /// Unadvises every sink still listed and releases the connection point, as the last
         /// removal does. With no connection made it does nothing.
         /// </summary>
-#pragma warning disable CS0465 // Dispose calls this method by name; it is no destructor.
         public void Finalize() {
             lock (this) {
                 if ((this.m_ConnectionPoint != null)) {
