@@ -147,8 +147,9 @@ static HRESULT by_keyword(Viewer *v, const char *name, BSTR keyword) { /* the fi
 static HRESULT DisplayTopicFromKeyword(Viewer *v, BSTR keyword) { return by_keyword(v, "DisplayTopicFromKeyword", keyword); }
 static HRESULT DisplayTopicFromF1Keyword(Viewer *v, BSTR keyword) { return by_keyword(v, "DisplayTopicFromF1Keyword", keyword); }
 
-static HRESULT SyncContents(Viewer *v, BSTR url) { return journal(find(v, url) < 0 ? E_FAIL : 0, "SyncContents(%s)", ascii(url)); }
-static HRESULT CanSyncContents(Viewer *v, BSTR url) { return journal(find(v, url) < 0 ? E_FAIL : 0, "CanSyncContents(%s)", ascii(url)); }
+static HRESULT in_contents(Viewer *v, const char *name, BSTR url) { return journal(find(v, url) < 0 ? E_FAIL : 0, "%s(%s)", name, ascii(url)); }
+static HRESULT SyncContents(Viewer *v, BSTR url) { return in_contents(v, "SyncContents", url); }
+static HRESULT CanSyncContents(Viewer *v, BSTR url) { return in_contents(v, "CanSyncContents", url); }
 
 static HRESULT step(Viewer *v, const char *name, BSTR url, int by, BSTR *out) {
     int i = find(v, url);
