@@ -17,16 +17,16 @@ namespace VsHelp {
         /// A null delegate drops the notification: this happens between Advise and the delegate
         /// assignment, and for sinks registered for the other event.
         /// </summary>
-        public void OnFilterChanged(string a) {
+        public void OnFilterChanged(string bstrNewFilter) {
             if ((m_OnFilterChangedDelegate != null)) {
-                m_OnFilterChangedDelegate(a);
+                m_OnFilterChangedDelegate(bstrNewFilter);
                 return;
             }
         }
 
-        public void OnCollectionChanged(string a, string b) {
+        public void OnCollectionChanged(string bstrNewCollection, string bstrNewFilter) {
             if ((m_OnCollectionChangedDelegate != null)) {
-                m_OnCollectionChangedDelegate(a, b);
+                m_OnCollectionChangedDelegate(bstrNewCollection, bstrNewFilter);
                 return;
             }
         }
