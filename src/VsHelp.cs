@@ -77,7 +77,7 @@ namespace VsHelp {
             this.m_aEventSinkHelpers = new System.Collections.ArrayList();
         }
 
-        public void add_OnFilterChanged(IVsHelpEvents_OnFilterChangedEventHandler a) {
+        public void add_OnFilterChanged(IVsHelpEvents_OnFilterChangedEventHandler handler) {
             // Locking on this serializes add and remove, which share the sink list and the
             // connection point.
             lock (this) {
@@ -91,7 +91,7 @@ namespace VsHelp {
                 // window reaches a sink with a null delegate and is lost.
                 this.m_ConnectionPoint.Advise(tmp, out tmpInt);
                 tmp.m_dwCookie = tmpInt;
-                tmp.m_OnFilterChangedDelegate = a;
+                tmp.m_OnFilterChangedDelegate = handler;
                 this.m_aEventSinkHelpers.Add(tmp);
             }
         }
@@ -100,7 +100,7 @@ namespace VsHelp {
         /// Removes only the first sink whose delegate equals the handler. A handler added twice
         /// needs two removals. An unknown handler, or a list already released, changes nothing.
         /// </summary>
-        public void remove_OnFilterChanged(IVsHelpEvents_OnFilterChangedEventHandler a) {
+        public void remove_OnFilterChanged(IVsHelpEvents_OnFilterChangedEventHandler handler) {
             lock (this) {
                 if ((this.m_aEventSinkHelpers != null)) {
                     int tmpCount;
@@ -110,7 +110,7 @@ namespace VsHelp {
                         // Equals compares delegates by target and method, so an equivalent
                         // delegate instance matches the one that was added.
                         if ((((tmpCurrentEventSinkHelper.m_OnFilterChangedDelegate != null) 
-                                    && tmpCurrentEventSinkHelper.m_OnFilterChangedDelegate.Equals(a)) 
+                                    && tmpCurrentEventSinkHelper.m_OnFilterChangedDelegate.Equals(handler)) 
                                     == true)) {
                             // The sink leaves the list before Unadvise. A throwing Unadvise still
                             // leaves it unlisted, and the connection point is then not released.
@@ -134,7 +134,7 @@ namespace VsHelp {
             }
         }
 
-        public void add_OnCollectionChanged(IVsHelpEvents_OnCollectionChangedEventHandler a) {
+        public void add_OnCollectionChanged(IVsHelpEvents_OnCollectionChangedEventHandler handler) {
             lock (this) {
                 if ((this.m_ConnectionPoint == null)) {
                     this.Init();
@@ -144,12 +144,12 @@ namespace VsHelp {
                 int tmpInt = 0;
                 this.m_ConnectionPoint.Advise(tmp, out tmpInt);
                 tmp.m_dwCookie = tmpInt;
-                tmp.m_OnCollectionChangedDelegate = a;
+                tmp.m_OnCollectionChangedDelegate = handler;
                 this.m_aEventSinkHelpers.Add(tmp);
             }
         }
 
-        public void remove_OnCollectionChanged(IVsHelpEvents_OnCollectionChangedEventHandler a) {
+        public void remove_OnCollectionChanged(IVsHelpEvents_OnCollectionChangedEventHandler handler) {
             lock (this) {
                 if ((this.m_aEventSinkHelpers != null)) {
                     int tmpCount;
@@ -157,7 +157,7 @@ namespace VsHelp {
                     for (int i = 0; (i < tmpCount); i = (i + 1)) {
                         IVsHelpEvents_SinkHelper tmpCurrentEventSinkHelper = ((IVsHelpEvents_SinkHelper)(this.m_aEventSinkHelpers[i]));
                         if ((((tmpCurrentEventSinkHelper.m_OnCollectionChangedDelegate != null) 
-                                    && tmpCurrentEventSinkHelper.m_OnCollectionChangedDelegate.Equals(a)) 
+                                    && tmpCurrentEventSinkHelper.m_OnCollectionChangedDelegate.Equals(handler)) 
                                     == true)) {
                             this.m_aEventSinkHelpers.RemoveAt(i);
                             this.m_ConnectionPoint.Unadvise(tmpCurrentEventSinkHelper.m_dwCookie);
@@ -178,8 +178,8 @@ namespace VsHelp {
         /// The cast throws InvalidCastException unless the source object exposes connection points.
         /// No connection is made until the first handler is added.
         /// </summary>
-        public IVsHelpEvents_EventProvider(object a) {
-            this.m_ConnectionPointContainer = ((System.Runtime.InteropServices.ComTypes.IConnectionPointContainer)(a));
+        public IVsHelpEvents_EventProvider(object source) {
+            this.m_ConnectionPointContainer = ((System.Runtime.InteropServices.ComTypes.IConnectionPointContainer)(source));
         }
 
         /// <summary>
