@@ -22,8 +22,8 @@ namespace VsHelp {
         public void Finalize() {
             lock (this) {
                 if ((this.m_ConnectionPoint != null)) {
-                    foreach (IVsHelpEvents_SinkHelper tmp in this.m_aEventSinkHelpers) {
-                        this.m_ConnectionPoint.Unadvise(tmp.m_dwCookie);
+                    foreach (IVsHelpEvents_SinkHelper sink in this.m_aEventSinkHelpers) {
+                        this.m_ConnectionPoint.Unadvise(sink.m_dwCookie);
                     }
 
                     Marshal.ReleaseComObject(this.m_ConnectionPoint);

@@ -51,7 +51,7 @@ namespace VsHelp {
         /// interface whose connection point is looked up.
         /// </summary>
         private void Init() {
-            System.Runtime.InteropServices.ComTypes.IConnectionPoint tmp = null;
+            System.Runtime.InteropServices.ComTypes.IConnectionPoint connectionPoint;
             Guid tmpGuid;
             tmpGuid = new Guid(new byte[] {
                         144,
@@ -72,8 +72,8 @@ namespace VsHelp {
                         2});
             // A failing lookup throws before m_ConnectionPoint is set, so the next add retries
             // Init.
-            this.m_ConnectionPointContainer.FindConnectionPoint(ref tmpGuid, out tmp);
-            this.m_ConnectionPoint = ((System.Runtime.InteropServices.ComTypes.IConnectionPoint)(tmp));
+            this.m_ConnectionPointContainer.FindConnectionPoint(ref tmpGuid, out connectionPoint);
+            this.m_ConnectionPoint = connectionPoint;
             this.m_aEventSinkHelpers = new System.Collections.ArrayList();
         }
 
@@ -85,14 +85,12 @@ namespace VsHelp {
                     this.Init();
                 }
 
-                IVsHelpEvents_SinkHelper tmp = new IVsHelpEvents_SinkHelper();
-                int tmpInt = 0;
+                IVsHelpEvents_SinkHelper sink = new IVsHelpEvents_SinkHelper();
                 // Advise runs before the delegate is assigned. Any event the source fires in that
                 // window reaches a sink with a null delegate and is lost.
-                this.m_ConnectionPoint.Advise(tmp, out tmpInt);
-                tmp.m_dwCookie = tmpInt;
-                tmp.m_OnFilterChangedDelegate = handler;
-                this.m_aEventSinkHelpers.Add(tmp);
+                this.m_ConnectionPoint.Advise(sink, out sink.m_dwCookie);
+                sink.m_OnFilterChangedDelegate = handler;
+                this.m_aEventSinkHelpers.Add(sink);
             }
         }
 
@@ -140,12 +138,10 @@ namespace VsHelp {
                     this.Init();
                 }
 
-                IVsHelpEvents_SinkHelper tmp = new IVsHelpEvents_SinkHelper();
-                int tmpInt = 0;
-                this.m_ConnectionPoint.Advise(tmp, out tmpInt);
-                tmp.m_dwCookie = tmpInt;
-                tmp.m_OnCollectionChangedDelegate = handler;
-                this.m_aEventSinkHelpers.Add(tmp);
+                IVsHelpEvents_SinkHelper sink = new IVsHelpEvents_SinkHelper();
+                this.m_ConnectionPoint.Advise(sink, out sink.m_dwCookie);
+                sink.m_OnCollectionChangedDelegate = handler;
+                this.m_aEventSinkHelpers.Add(sink);
             }
         }
 
