@@ -108,8 +108,7 @@ namespace VsHelp {
                         // Equals compares delegates by target and method, so an equivalent
                         // delegate instance matches the one that was added.
                         if ((((tmpCurrentEventSinkHelper.m_OnFilterChangedDelegate != null) 
-                                    && tmpCurrentEventSinkHelper.m_OnFilterChangedDelegate.Equals(handler)) 
-                                    == true)) {
+                                    && tmpCurrentEventSinkHelper.m_OnFilterChangedDelegate.Equals(handler)))) {
                             // The sink leaves the list before Unadvise. A throwing Unadvise still
                             // leaves it unlisted, and the connection point is then not released.
                             this.m_aEventSinkHelpers.RemoveAt(i);
@@ -153,8 +152,7 @@ namespace VsHelp {
                     for (int i = 0; (i < tmpCount); i = (i + 1)) {
                         IVsHelpEvents_SinkHelper tmpCurrentEventSinkHelper = ((IVsHelpEvents_SinkHelper)(this.m_aEventSinkHelpers[i]));
                         if ((((tmpCurrentEventSinkHelper.m_OnCollectionChangedDelegate != null) 
-                                    && tmpCurrentEventSinkHelper.m_OnCollectionChangedDelegate.Equals(handler)) 
-                                    == true)) {
+                                    && tmpCurrentEventSinkHelper.m_OnCollectionChangedDelegate.Equals(handler)))) {
                             this.m_aEventSinkHelpers.RemoveAt(i);
                             this.m_ConnectionPoint.Unadvise(tmpCurrentEventSinkHelper.m_dwCookie);
                             if ((tmpCount == 1)) {
