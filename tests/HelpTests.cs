@@ -8,7 +8,7 @@ namespace VsHelp.Tests {
     using VsHelp.Stubs;
     using Xunit;
 
-    // One test a job (../shared/NOTES.md), against the stand-in viewer, whose journal shows what reached it.
+    // The library's jobs against the stand-in viewer, whose journal shows what reached it.
     public class HelpTests : IVsHelpTopicShowEvents {
         readonly string journal = Path.GetTempFileName();
         readonly List<string> heard = new List<string>();
